@@ -13,8 +13,7 @@ using Xunit;
 namespace AutoMate.Plugins.PowerShell.Tests
 {
     /// <summary>
-    /// Runs Run Script steps as the host does. One class, so no two steps run at once: the
-    /// runtime's callback is static.
+    /// Runs Run Script steps as the host does.
     /// </summary>
     public class RunScriptRuntimeTests
     {
@@ -106,6 +105,25 @@ namespace AutoMate.Plugins.PowerShell.Tests
             Assert.Equal("World", step.Datasets["out"].Rows[0][0]);
             Assert.Equal("went on", step.Datasets["out"].Rows[1][0]);
             Assert.Contains("missing", step.Datasets["err"].Rows[0][0]);
+        }
+
+        [Fact]
+        public async Task ConcurrentStepsKeepTheirOwnVariables()
+        {
+            String signal = Path.GetTempFileName();
+            File.Delete(signal);
+            variables.UpdateVariable("name", "first", true);
+            Task run = Task.Run(() => step.Execute(Embedded("Set-AutoMateVariable started yes; while (-not (Test-Path '" + signal + "')) { Start-Sleep -Milliseconds 50 }; Get-AutoMateVariable name")));
+            Assert.True(SpinWait.SpinUntil(() => variables.Variables.ContainsKey("started"), 30000));
+            VariableStore other = new VariableStore();
+            other.UpdateVariable("name", "second", true);
+            ActivityRuntime otherStep = new PowerShellPluginRuntime { Callback = other }.GetActivityRuntime(typeof(RunScriptActivity));
+            otherStep.Execute(Embedded("Get-AutoMateVariable name"));
+            File.WriteAllText(signal, "");
+            await run;
+            File.Delete(signal);
+            Assert.Equal("second", otherStep.Datasets["out"].Rows[0][0]);
+            Assert.Equal("first", step.Datasets["out"].Rows[0][0]);
         }
 
         [Fact]

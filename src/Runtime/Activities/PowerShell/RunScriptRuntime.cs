@@ -28,9 +28,9 @@ namespace AutoMate.Plugins.PowerShell.Runtime.Activities.PowerShell
 
         /// <summary>
         /// Static so the cmdlets, which PowerShell creates without a reference to this runtime, can
-        /// reach the workflow callback; the latest step to run overwrites it.
+        /// reach the workflow callback; async-local, so each step's script sees its own.
         /// </summary>
-        private static IActionRuntimeCallback _RuntimeCallback;
+        private static readonly AsyncLocal<IActionRuntimeCallback> _RuntimeCallback = new AsyncLocal<IActionRuntimeCallback>();
         /// <summary>
         /// Carries the single outcome of a run to HandleResult; the first item taken decides the
         /// step's result and any later items are ignored.
@@ -40,7 +40,7 @@ namespace AutoMate.Plugins.PowerShell.Runtime.Activities.PowerShell
         
         public static IActionRuntimeCallback RuntimeCallback
         {
-            get { return _RuntimeCallback; }
+            get { return _RuntimeCallback.Value; }
         }
         
         /// <summary>
@@ -203,6 +203,10 @@ namespace AutoMate.Plugins.PowerShell.Runtime.Activities.PowerShell
             {
                 SafeProgressUpdate(25);
                 client = GetClient(binder);
+                if (IsTaskAborting)
+                {
+                    CleanUp();
+                }
                 if (client != null)
                 {
                     IList<String> errors;
@@ -322,7 +326,7 @@ namespace AutoMate.Plugins.PowerShell.Runtime.Activities.PowerShell
             // cannot complete this one.
             messageQueue = new BlockingCollection<Tuple<ScriptStatus, Exception>>();
             tokenSource = new CancellationTokenSource();
-            _RuntimeCallback = Action.Runtime.Callback;
+            _RuntimeCallback.Value = Action.Runtime.Callback;
             
             // Fails early when PowerShell is below version 2, before any client is opened.
             if (PowerShellClient.PowerShellHelper.GetHighestPSVersion() < 2)
