@@ -162,13 +162,13 @@ namespace AutoMate.Plugins.PowerShell.Runtime.Activities.PowerShell
                 // every list is assumed to be at least that long. For example, keys A and B with
                 // two values each give two rows of two cells.
                 String[] keysArray = results.Keys.ToArray();
-                int dataSetColumnCount = 0;
+                int dataSetRowCount = 0;
                 int keysArrayLength = keysArray.Length;
                 if (keysArrayLength > 0)
                 {
                     resultDataset = new DataSet(keysArray);
-                    dataSetColumnCount = results[keysArray[0]].Count;
-                    for (int x = 0; x < dataSetColumnCount; x++)
+                    dataSetRowCount = results[keysArray[0]].Count;
+                    for (int x = 0; x < dataSetRowCount; x++)
                     {
                         String[] rowData = new String[keysArrayLength];
                         for (int i = 0; i < keysArrayLength; i++)
